@@ -24,7 +24,7 @@ public sealed partial class SpeechTranslationClient
 
     private readonly CancellationTokenSource cancellationSource = new CancellationTokenSource();
 
-    private ProgressHandler progressHandler;
+    public event ProgressHandler progressHandler;
 
     private string basePath = AppPaths.va;
 
@@ -377,6 +377,7 @@ public sealed partial class SpeechTranslationClient
                 }
                 catch
                 {
+                    SessionEnded = true;
                     break;
                 }
 
@@ -469,7 +470,9 @@ public sealed partial class SpeechTranslationClient
                     WebSocketReceiveResult result = await socket.ReceiveAsync(new ArraySegment<byte>(buffer, 0, buffer.Length), CancellationToken.None);
                     if (result.MessageType == WebSocketMessageType.Close)
                     {
-                        SessionEnded = true;
+                        // The service closes right after its last response: the responses still
+                        // queued are processed first, and the session ends there.
+                        responseQueue.CompleteAdding();
                         break;
                     }
 
