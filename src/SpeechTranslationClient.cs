@@ -417,10 +417,12 @@ public sealed partial class SpeechTranslationClient
                         if (playAudio)
                         {
                             // A sentence is queued only on an empty end marker with buffered
-                            // audio; after queuing, a new stream replaces the old one so the
-                            // player owns the queued stream.
+                            // audio, rewound so the player reads it from its start; after
+                            // queuing, a new stream replaces the old one so the player owns the
+                            // queued stream.
                             if (tt.Data.Length == 0 && sentenceAudio.Length > 0)
                             {
+                                sentenceAudio.Position = 0;
                                 audioQueue.Add(sentenceAudio);
                                 sentenceAudio = new MemoryStream();
                             }

@@ -16,15 +16,11 @@ public sealed class OpusOggReadStream
     private readonly Queue<byte[]> packets = new Queue<byte[]>();
     private MemoryStream packet = new MemoryStream();
 
-    /// <summary>A stream that can seek is read from its start.</summary>
+    /// <summary>The stream is read from where it stands.</summary>
     public OpusOggReadStream(OpusDecoder decoder, Stream stream)
     {
         this.decoder = decoder;
         this.stream = stream;
-        if (stream.CanSeek)
-        {
-            stream.Position = 0;
-        }
     }
 
     public bool HasNextPacket
