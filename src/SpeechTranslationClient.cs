@@ -91,10 +91,15 @@ public sealed partial class SpeechTranslationClient
             }
         }
 
-        // If no input name matched, inputDevice stays -1 and that value is passed to GetDeviceInfo
-        // and into the stream parameters unchanged.
+        // If no input name matched, the default input device is used; with no input device at all
+        // inputDevice stays -1 and no device info is looked up for it.
+        if (inputDevice == -1)
+        {
+            inputDevice = PortAudioSharp.PortAudio.DefaultInputDevice;
+        }
+
         int outputDevice;
-        DeviceInfo inputInfo = PortAudioSharp.PortAudio.GetDeviceInfo(inputDevice);
+        DeviceInfo inputInfo = inputDevice == -1 ? default : PortAudioSharp.PortAudio.GetDeviceInfo(inputDevice);
         WaveOutCapabilities capabilities, selectedCapabilities;
         Console.WriteLine(StringLookup.vy(-1346029536) + inputDevice + StringLookup.vy(-1346029558) + inputInfo.name + StringLookup.vy(-1346021472));
         // Capture is one channel of 32-bit float at the device's default low input latency; the

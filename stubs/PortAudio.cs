@@ -17,9 +17,14 @@ public static class PortAudio
     {
     }
 
-    /// <summary>An unknown index gives an empty DeviceInfo.</summary>
+    /// <summary>The microphone, or -1 when there is none.</summary>
+    public static int DefaultInputDevice => DeviceCount - 1;
+
+    /// <summary>An index with no device fails, as PortAudio has no device info for it.</summary>
     public static DeviceInfo GetDeviceInfo(int device) =>
-        device == 0 && DeviceCount == 1 ? new DeviceInfo { name = Microphone, defaultLowInputLatency = 0.01 } : default;
+        device == 0 && DeviceCount == 1
+            ? new DeviceInfo { name = Microphone, defaultLowInputLatency = 0.01 }
+            : throw new ArgumentOutOfRangeException(nameof(device), device, "no such device");
 }
 
 public struct DeviceInfo

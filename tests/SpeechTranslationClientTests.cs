@@ -81,7 +81,8 @@ public class SpeechTranslationClientTests
         Environment.SetEnvironmentVariable("STUB_MICROPHONE", microphone);
         try
         {
-            SpeechTranslationClient client = new SpeechTranslationClient(microphone, "", liveMode: true);
+            // A microphone name that matches no device picks the default one.
+            SpeechTranslationClient client = new SpeechTranslationClient("", "", liveMode: true);
             await client.TranslateFileAsync(microphone, speech, "en-" + id, "fr-" + id, CancellationToken.None).WaitAsync(Limit);
         }
         finally
