@@ -23,7 +23,9 @@ catch (OperationCanceledException)
     Console.WriteLine("cancelled");
     return 1;
 }
-// The speech and logs are saved after TranslateFileAsync returns, and the speaker plays out up to
-// ten seconds of buffered speech: wait for both before leaving.
-await Task.Delay(TimeSpan.FromSeconds(play ? 10 : 1));
+// The speaker plays out up to ten seconds of buffered speech: wait for it before leaving.
+if (play)
+{
+    await Task.Delay(TimeSpan.FromSeconds(10));
+}
 return 0;

@@ -308,9 +308,12 @@ public sealed partial class SpeechTranslationClient
         int chunkSize = 3200;
         string url = host + StringLookup.vy(-1346021464) + path;
         bool sessionStarted = false;
-        // Per-session state is reset here; the socket, response queue and sentenceAudio are fields
-        // reused from earlier calls and are not reset.
+        // Per-session state is reset here, the socket, response queue and sentenceAudio included,
+        // so the same client can translate again.
         SessionEnded = false;
+        socket = new ClientWebSocket();
+        responseQueue = new BlockingCollection<TranslateResponse>();
+        sentenceAudio = new MemoryStream();
         sourceText = new StringBuilder();
         targetText = new StringBuilder();
         ttsAudio = new MemoryStream();
@@ -319,7 +322,6 @@ public sealed partial class SpeechTranslationClient
         socket.Options.SetRequestHeader(StringLookup.vy(-1346029251), accessKey);
         socket.Options.SetRequestHeader(StringLookup.vy(-1346029276), resourceId);
         socket.Options.SetRequestHeader(StringLookup.vy(-1346029300), Guid.NewGuid().ToString());
-        // ClientWebSocket can connect only once, so a second call on the same instance fails here.
         await socket.ConnectAsync(new Uri(url), CancellationToken.None);
 
         TranslateRequest request = new TranslateRequest
@@ -446,12 +448,12 @@ public sealed partial class SpeechTranslationClient
                     case Type.SessionFinished:
 
                         // Logs are saved only when some TTS audio arrived; a session with
-                        // subtitles but no speech writes nothing. Saving is not awaited, so errors
-                        // in it are not seen here.
+                        // subtitles but no speech writes nothing. Saving is awaited, so its
+                        // errors reach the caller.
                         if (ttsAudio.Length > 0)
                         {
                             string outputPath = logFileName;
-                            _ = SaveLogs(outputPath);
+                            await SaveLogs(outputPath);
                         }
 
                         SessionEnded = true;

@@ -23,11 +23,15 @@ public class SpeechTranslationClientTests
         ProgressEventArgs progress = null;
         client.progressHandler += (_, e) => progress = e;
 
+        // A speech output that can't be written fails the call; the same client then translates
+        // again.
+        await Assert.ThrowsAsync<DirectoryNotFoundException>(() =>
+            client.TranslateFileAsync(Sound(1.5), Path.Combine(NewPath(), "speech"), "en", "fr", CancellationToken.None).WaitAsync(Limit));
         await client.TranslateFileAsync(sound, speech, "en-" + id, "fr-" + id, CancellationToken.None).WaitAsync(Limit);
 
         Assert.Equal(100, progress.nx);
         Assert.Equal(new FileInfo(sound).Length, progress.nz);
-        await AssertSaved(speech, id, sentences: 3);
+        AssertSaved(speech, id, sentences: 3);
     }
 
     [Fact]
@@ -39,7 +43,6 @@ public class SpeechTranslationClientTests
         await client.TranslateFileAsync(Sound(1.5), speech, "en-" + id, "", CancellationToken.None).WaitAsync(Limit);
 
         Assert.True(client.SessionEnded);
-        await Task.Delay(500);
         Assert.False(File.Exists(speech));
         Assert.DoesNotContain(id, File.Exists(Log(-1346029144)) ? File.ReadAllText(Log(-1346029144)) : string.Empty);
     }
@@ -90,19 +93,15 @@ public class SpeechTranslationClientTests
             Environment.SetEnvironmentVariable("STUB_MICROPHONE", null);
         }
 
-        await AssertSaved(speech, id, sentences: 3);
+        AssertSaved(speech, id, sentences: 3);
     }
 
-    ///  <summary>
-    /// Waits for the logs that SaveLogs writes without being awaited, then checks that both hold
-    /// the session's subtitles and that the speech is Ogg Opus with one stream a sentence.
+    /// <summary>
+    /// Checks that both logs hold the session's subtitles and that the speech is Ogg Opus with one
+    /// stream a sentence.
     /// </summary>
-    private static async Task AssertSaved(string speech, string id, int sentences)
+    private static void AssertSaved(string speech, string id, int sentences)
     {
-        for (int i = 0; i < 50 && !(File.Exists(Log(-1346029509)) && File.ReadAllText(Log(-1346029509)).Contains($"[fr-{id} 2.0-")); i++)
-        {
-            await Task.Delay(100);
-        }
         Assert.Contains($"[en-{id} 0.0-1.0s", File.ReadAllText(Log(-1346029144)));
         Assert.Contains($"[en-{id} 2.0-", File.ReadAllText(Log(-1346029144)));
         Assert.Contains($"[fr-{id} 2.0-", File.ReadAllText(Log(-1346029509)));
