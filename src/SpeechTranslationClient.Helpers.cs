@@ -25,8 +25,8 @@ public sealed partial class SpeechTranslationClient
     /// <summary>
     /// Live mode: captures the microphone in 100 ms buffers and sends each as 16-bit little-endian
     /// PCM, while responses go on being processed. Capture stops when the token is cancelled, the
-    /// session ends or the input stream ends; then, unless the session has ended, FinishSession is
-    /// sent so the service finishes the session.
+    /// session ends or the input stream ends; then, unless the token is cancelled or the session has
+    /// ended, FinishSession is sent so the service finishes the session.
     /// </summary>
     private void qt(WebSocket webSocket, string sessionId, CancellationToken token)
     {
@@ -56,9 +56,8 @@ public sealed partial class SpeechTranslationClient
                 }
             }
             inputStream.Stop();
-            if (!SessionEnded)
+            if (!token.IsCancellationRequested && !SessionEnded)
             {
-                // Sent even after Ctrl+C, so the service ends the session and closes the socket.
                 TranslateRequest finishRequest = new TranslateRequest
                 {
                     RequestMeta = new RequestMeta { SessionID = sessionId },

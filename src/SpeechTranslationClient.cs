@@ -152,11 +152,12 @@ public sealed partial class SpeechTranslationClient
         byte[] buffer = new byte[chunkSize];
         int bytesRead;
 
-        // The loop stops at end of file or as soon as SessionEnded is set, so a failed or
-        // cancelled session stops the upload partway.
+        // The loop stops at end of file, as soon as SessionEnded is set or when the token is
+        // cancelled, so a failed or cancelled session stops the upload partway.
         while ((bytesRead = await fileStream.ReadAsync(buffer, 0, buffer.Length)) > 0 && !SessionEnded)
         {
             await SendAudioRequest(webSocket, sessionId, buffer, bytesRead, token);
+            token.ThrowIfCancellationRequested();
             sentBytes += bytesRead;
             // Percent is computed per chunk; with totalBytes 0 the loop body never runs, so there
             // is no division by zero.
@@ -360,6 +361,7 @@ public sealed partial class SpeechTranslationClient
 
         // Audio is not sent yet; ProcessResponsesAsync starts FinishSessionAsync only after the
         // service answers SessionStarted.
+        using CancellationTokenSource receiveCancel = CancellationTokenSource.CreateLinkedTokenSource(token);
         Task processTask = Task.Run(ProcessResponsesAsync);
         Task receiveTask = Task.Run(ReceiveLoopAsync);
         await Task.WhenAll(processTask, receiveTask);
@@ -371,134 +373,154 @@ public sealed partial class SpeechTranslationClient
 
         async Task ProcessResponsesAsync()
         {
-            while (!SessionEnded)
+            try
             {
-                token.ThrowIfCancellationRequested();
-                TranslateResponse tt;
-                try
+                while (!SessionEnded)
                 {
-                    // Take blocks until a response arrives and throws only if the collection is
-                    // completed or disposed, so SessionEnded set elsewhere takes effect only after
-                    // the next response is taken.
-                    tt = responseQueue.Take();
-                }
-                catch
-                {
-                    SessionEnded = true;
-                    break;
-                }
+                    token.ThrowIfCancellationRequested();
+                    TranslateResponse tt;
+                    try
+                    {
+                        // Take blocks until a response arrives and throws only if the collection
+                        // is completed or disposed, so SessionEnded set elsewhere takes effect only
+                        // after the next response is taken.
+                        tt = responseQueue.Take();
+                    }
+                    catch
+                    {
+                        SessionEnded = true;
+                        break;
+                    }
 
-                Type type = tt.Event;
-                if (type == Type.SessionStarted)
-                {
-                    sessionStarted = true;
-                    // Upload runs without being awaited so responses keep being processed while
-                    // audio is sent; its own errors set SessionEnded.
-                    _ = Task.Run(FinishSessionAsync);
-                    continue;
-                }
-
-                switch (type)
-                {
-                    case Type.SourceSubtitleEnd:
-                        //Write Source Subtitle into the  text file
-                        sourceText.Append(tt.Text);
+                    Type type = tt.Event;
+                    if (type == Type.SessionStarted)
+                    {
+                        sessionStarted = true;
+                        // Upload runs without being awaited so responses keep being processed while
+                        // audio is sent; its own errors set SessionEnded.
+                        _ = Task.Run(FinishSessionAsync);
                         continue;
-                    case Type.TranslationSubtitleEnd:
-                        //Write Target Subtitle into the  text file
-                        targetText.Append(tt.Text);
-                        continue;
-                    case Type.Ttsresponse:
+                    }
 
-                        //Write Received Byes as Audio into File
-                        ttsAudio.Write(tt.Data.ToByteArray());
+                    switch (type)
+                    {
+                        case Type.SourceSubtitleEnd:
+                            //Write Source Subtitle into the  text file
+                            sourceText.Append(tt.Text);
+                            continue;
+                        case Type.TranslationSubtitleEnd:
+                            //Write Target Subtitle into the  text file
+                            targetText.Append(tt.Text);
+                            continue;
+                        case Type.Ttsresponse:
 
-                        if (playAudio)
-                        {
-                            sentenceAudio.Write(tt.Data.ToByteArray());
-                        }
+                            //Write Received Byes as Audio into File
+                            ttsAudio.Write(tt.Data.ToByteArray());
 
-                        continue;
-                    case Type.TtssentenceEnd:
-
-                        if (playAudio)
-                        {
-                            // A sentence is queued only on an empty end marker with buffered
-                            // audio, rewound so the player reads it from its start; after
-                            // queuing, a new stream replaces the old one so the player owns the
-                            // queued stream.
-                            if (tt.Data.Length == 0 && sentenceAudio.Length > 0)
+                            if (playAudio)
                             {
-                                sentenceAudio.Position = 0;
-                                audioQueue.Add(sentenceAudio);
-                                sentenceAudio = new MemoryStream();
+                                sentenceAudio.Write(tt.Data.ToByteArray());
                             }
-                        }
 
-                        continue;
-                    case Type.UsageResponse:
-                        billingQueue.Add(tt.ResponseMeta.Billing.ToString());
-                        continue;
-                    case Type.SessionFailed:
-                        SessionEnded = true;
-                        continue;
-                    case Type.SessionCanceled:
-                        SessionEnded = true;
-                        continue;
-                    case Type.SessionFinished:
+                            continue;
+                        case Type.TtssentenceEnd:
 
-                        // Logs are saved only when some TTS audio arrived; a session with
-                        // subtitles but no speech writes nothing. Saving is awaited, so its
-                        // errors reach the caller.
-                        if (ttsAudio.Length > 0)
-                        {
-                            string outputPath = logFileName;
-                            await SaveLogs(outputPath);
-                        }
+                            if (playAudio)
+                            {
+                                // A sentence is queued only on an empty end marker with buffered
+                                // audio, rewound so the player reads it from its start; after
+                                // queuing, a new stream replaces the old one so the player owns the
+                                // queued stream.
+                                if (tt.Data.Length == 0 && sentenceAudio.Length > 0)
+                                {
+                                    sentenceAudio.Position = 0;
+                                    audioQueue.Add(sentenceAudio);
+                                    sentenceAudio = new MemoryStream();
+                                }
+                            }
 
-                        SessionEnded = true;
-                        continue;
+                            continue;
+                        case Type.UsageResponse:
+                            billingQueue.Add(tt.ResponseMeta.Billing.ToString());
+                            continue;
+                        case Type.SessionFailed:
+                            SessionEnded = true;
+                            continue;
+                        case Type.SessionCanceled:
+                            SessionEnded = true;
+                            continue;
+                        case Type.SessionFinished:
+
+                            // Logs are saved only when some TTS audio arrived; a session with
+                            // subtitles but no speech writes nothing. Saving is awaited, so its
+                            // errors reach the caller.
+                            if (ttsAudio.Length > 0)
+                            {
+                                string outputPath = logFileName;
+                                await SaveLogs(outputPath);
+                            }
+
+                            SessionEnded = true;
+                            continue;
+                    }
                 }
+            }
+            finally
+            {
+                // The receive stops too, even if the service keeps the socket open.
+                receiveCancel.Cancel();
             }
         }
 
         async Task ReceiveLoopAsync()
         {
-            token.ThrowIfCancellationRequested();
-            // Frames longer than 64 KB arrive in parts and are joined in message until
-            // EndOfMessage.
-            byte[] buffer = new byte[65536];
-            while (!SessionEnded && socket.State == WebSocketState.Open)
+            try
             {
-                using MemoryStream message = new MemoryStream();
-                int received = 0;
-                while (true)
+                token.ThrowIfCancellationRequested();
+                // Frames longer than 64 KB arrive in parts and are joined in message until
+                // EndOfMessage.
+                byte[] buffer = new byte[65536];
+                while (!SessionEnded && socket.State == WebSocketState.Open)
                 {
-                    // Receive uses CancellationToken.None, so cancelling the token does not
-                    // interrupt a pending receive.
-                    WebSocketReceiveResult result = await socket.ReceiveAsync(new ArraySegment<byte>(buffer, 0, buffer.Length), CancellationToken.None);
-                    if (result.MessageType == WebSocketMessageType.Close)
+                    using MemoryStream message = new MemoryStream();
+                    int received = 0;
+                    while (true)
                     {
-                        // The service closes right after its last response: the responses still
-                        // queued are processed first, and the session ends there.
-                        responseQueue.CompleteAdding();
+                        // Receive stops when the token is cancelled or responses stop being
+                        // processed.
+                        WebSocketReceiveResult result = await socket.ReceiveAsync(new ArraySegment<byte>(buffer, 0, buffer.Length), receiveCancel.Token);
+                        if (result.MessageType == WebSocketMessageType.Close)
+                        {
+                            // The service closes right after its last response: the responses still
+                            // queued are processed first, and the session ends there.
+                            responseQueue.CompleteAdding();
+                            break;
+                        }
+
+                        message.Write(buffer, 0, result.Count);
+                        received += result.Count;
+                        if (result.EndOfMessage)
+                        {
+                            break;
+                        }
+                    }
+                    if (SessionEnded)
+                    {
                         break;
                     }
 
-                    message.Write(buffer, 0, result.Count);
-                    received += result.Count;
-                    if (result.EndOfMessage)
-                    {
-                        break;
-                    }
+                    byte[] data = message.ToArray();
+                    await ParseResponse(data);
                 }
-                if (SessionEnded)
-                {
-                    break;
-                }
-
-                byte[] data = message.ToArray();
-                await ParseResponse(data);
+            }
+            catch (OperationCanceledException) when (!token.IsCancellationRequested)
+            {
+                // The receive was stopped because responses are no longer processed.
+            }
+            finally
+            {
+                // However the receive ends, Take no longer waits for responses.
+                responseQueue.CompleteAdding();
             }
         }
 

@@ -23,10 +23,12 @@ public class SpeechTranslationClientTests
         ProgressEventArgs progress = null;
         client.progressHandler += (_, e) => progress = e;
 
-        // A speech output that can't be written fails the call; the same client then translates
-        // again.
+        // A speech output that can't be written fails the call, and cancelling ends it while the
+        // service waits for more sound; the same client then translates again.
         await Assert.ThrowsAsync<DirectoryNotFoundException>(() =>
             client.TranslateFileAsync(Sound(1.5), Path.Combine(NewPath(), "speech"), "en", "fr", CancellationToken.None).WaitAsync(Limit));
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
+            client.TranslateFileAsync(sound, NewPath(), "en", "fr", new CancellationTokenSource(500).Token).WaitAsync(Limit));
         await client.TranslateFileAsync(sound, speech, "en-" + id, "fr-" + id, CancellationToken.None).WaitAsync(Limit);
 
         Assert.Equal(100, progress.nx);
