@@ -11,13 +11,13 @@ using Type = Data.Speech.Event.Type;
 public sealed partial class SpeechTranslationClient
 {
     /// <summary>Creates the folder that SaveLogs writes the subtitle logs into.</summary>
-    private void qv()
+    private void CreateLogFolder()
     {
         Directory.CreateDirectory(Path.Combine(basePath, StringLookup.vy(-1346021826)));
     }
 
     /// <summary>Starts the player that feeds the speaker from audioQueue.</summary>
-    private void qt()
+    private void StartPlayback()
     {
         _ = Task.Run(PlaybackLoopAsync);
     }
@@ -28,7 +28,7 @@ public sealed partial class SpeechTranslationClient
     /// session ends or the input stream ends; then, unless the token is cancelled or the session has
     /// ended, FinishSession is sent so the service finishes the session.
     /// </summary>
-    private void qt(WebSocket webSocket, string sessionId, CancellationToken token)
+    private void StartLiveCapture(WebSocket webSocket, string sessionId, CancellationToken token)
     {
         BlockingCollection<byte[]> captured = new BlockingCollection<byte[]>();
         // 16000 Hz, as the session start declares, in buffers of 1600 frames (100 ms).

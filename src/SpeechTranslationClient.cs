@@ -75,8 +75,8 @@ public sealed partial class SpeechTranslationClient
         this.playAudio = playAudio;
         this.secondaryOption = secondaryOption;
         this.liveMode = liveMode;
-        qv();
-        qt();
+        CreateLogFolder();
+        StartPlayback();
 
 
         PortAudioSharp.PortAudio.Initialize();
@@ -524,8 +524,8 @@ public sealed partial class SpeechTranslationClient
             }
         }
 
-        // In live mode audio comes from qt instead of the file, and no FinishSession is sent from
-        // here.
+        // In live mode audio comes from StartLiveCapture instead of the file, and no FinishSession is
+        // sent from here.
         async Task FinishSessionAsync()
         {
             try
@@ -533,7 +533,7 @@ public sealed partial class SpeechTranslationClient
                 token.ThrowIfCancellationRequested();
                 if (liveMode)
                 {
-                    qt(socket, sessionId, token);
+                    StartLiveCapture(socket, sessionId, token);
                     return;
                 }
 
