@@ -6,7 +6,7 @@ public sealed class AuthClient(string user, string password)
     /// <summary>
     /// Signs in at <paramref name="address"/> and returns the service settings it answers with.
     /// </summary>
-    public JObject od(string address, string id, string token)
+    public JObject SignIn(string address, string id, string token)
     {
         using HttpClient client = new HttpClient();
         using HttpResponseMessage response = client.Send(new HttpRequestMessage(HttpMethod.Post, address)

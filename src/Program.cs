@@ -6,7 +6,7 @@ if (args.Length < 6)
 
 bool play = args.Contains("--play");
 SpeechTranslationClient client = new SpeechTranslationClient(args[0], args[1], play, liveMode: args.Contains("--live"));
-client.progressHandler += (_, e) => Console.WriteLine($"sent {e.nx:0.0}% of {e.nz} bytes");
+client.progressHandler += (_, e) => Console.WriteLine($"sent {e.Percent:0.0}% of {e.TotalBytes} bytes");
 using CancellationTokenSource cancellation = new CancellationTokenSource();
 // The first Ctrl+C cancels the translation; a second one ends the program.
 Console.CancelKeyPress += (_, e) =>

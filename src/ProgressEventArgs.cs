@@ -1,13 +1,13 @@
 public enum ProgressStage
 {
-    qm
+    Upload
 }
 
 public sealed class ProgressEventArgs : EventArgs
 {
-    public ProgressStage ny { get; set; }
+    public ProgressStage Stage { get; set; }
 
-    public long nz { get; set; }
+    public long TotalBytes { get; set; }
 
-    public double nx { get; set; }
+    public double Percent { get; set; }
 }

@@ -18,7 +18,7 @@ using Type = Data.Speech.Event.Type;
 
 public sealed partial class SpeechTranslationClient
 {
-    public delegate void ProgressHandler(object p0, ProgressEventArgs p1);
+    public delegate void ProgressHandler(object sender, ProgressEventArgs e);
 
     private readonly BlockingCollection<string> billingQueue = new BlockingCollection<string>();
 
@@ -26,7 +26,7 @@ public sealed partial class SpeechTranslationClient
 
     public event ProgressHandler progressHandler;
 
-    private string basePath = AppPaths.va;
+    private string basePath = AppPaths.BaseDirectory;
 
     private ClientWebSocket socket = new ClientWebSocket();
 
@@ -163,9 +163,9 @@ public sealed partial class SpeechTranslationClient
             // is no division by zero.
             progressHandler?.Invoke(this, new ProgressEventArgs
             {
-                ny = ProgressStage.qm,
-                nz = totalBytes,
-                nx = (double)sentBytes * 100 / totalBytes
+                Stage = ProgressStage.Upload,
+                TotalBytes = totalBytes,
+                Percent = (double)sentBytes * 100 / totalBytes
             });
         }
     }
@@ -281,7 +281,7 @@ public sealed partial class SpeechTranslationClient
     {
         // The optional context string sets Corpus.Context; when the setting is empty the context
         // stays an empty string, never null.
-        string context = ConfigStore.ow(StringLookup.vy(-1346020830));
+        string context = ConfigStore.Get(StringLookup.vy(-1346020830));
         Corpus corpus = new Corpus();
         corpus.Context = string.Empty;
         if (context != string.Empty)
@@ -291,9 +291,9 @@ public sealed partial class SpeechTranslationClient
 
         token.ThrowIfCancellationRequested();
         SessionController session = new SessionController();
-        AuthClient auth = new AuthClient(CredentialProvider.pc(), CredentialProvider.pb());
-        JObject connection = JObject.Parse(DeviceIdentity.akh().Conn);
-        JObject settings = auth.od(connection[StringLookup.vy(-1346028849)].ToString(), connection[StringLookup.vy(-1346028876)].ToString(), connection[StringLookup.vy(-1346028904)].ToString());
+        AuthClient auth = new AuthClient(CredentialProvider.UserName(), CredentialProvider.Password());
+        JObject connection = JObject.Parse(DeviceIdentity.Current().Conn);
+        JObject settings = auth.SignIn(connection[StringLookup.vy(-1346028849)].ToString(), connection[StringLookup.vy(-1346028876)].ToString(), connection[StringLookup.vy(-1346028904)].ToString());
         session.mj();
         string host = settings[StringLookup.vy(-1346028911)].ToString();
         string path = JsonSerializer.Deserialize<string[]>(settings[StringLookup.vy(-1346028916)].ToString())[0];
@@ -334,7 +334,7 @@ public sealed partial class SpeechTranslationClient
             Event = Type.StartSession,
             User = new User
             {
-                Uid = DeviceIdentity.akh().MacAddress,
+                Uid = DeviceIdentity.Current().MacAddress,
                 Did = StringLookup.vy(-1346029069)
             },
             SourceAudio = new Audio
@@ -378,13 +378,13 @@ public sealed partial class SpeechTranslationClient
                 while (!SessionEnded)
                 {
                     token.ThrowIfCancellationRequested();
-                    TranslateResponse tt;
+                    TranslateResponse response;
                     try
                     {
                         // Take blocks until a response arrives and throws only if the collection
                         // is completed or disposed, so SessionEnded set elsewhere takes effect only
                         // after the next response is taken.
-                        tt = responseQueue.Take();
+                        response = responseQueue.Take();
                     }
                     catch
                     {
@@ -392,7 +392,7 @@ public sealed partial class SpeechTranslationClient
                         break;
                     }
 
-                    Type type = tt.Event;
+                    Type type = response.Event;
                     if (type == Type.SessionStarted)
                     {
                         sessionStarted = true;
@@ -406,20 +406,20 @@ public sealed partial class SpeechTranslationClient
                     {
                         case Type.SourceSubtitleEnd:
                             //Write Source Subtitle into the  text file
-                            sourceText.Append(tt.Text);
+                            sourceText.Append(response.Text);
                             continue;
                         case Type.TranslationSubtitleEnd:
                             //Write Target Subtitle into the  text file
-                            targetText.Append(tt.Text);
+                            targetText.Append(response.Text);
                             continue;
                         case Type.Ttsresponse:
 
                             //Write Received Byes as Audio into File
-                            ttsAudio.Write(tt.Data.ToByteArray());
+                            ttsAudio.Write(response.Data.ToByteArray());
 
                             if (playAudio)
                             {
-                                sentenceAudio.Write(tt.Data.ToByteArray());
+                                sentenceAudio.Write(response.Data.ToByteArray());
                             }
 
                             continue;
@@ -431,7 +431,7 @@ public sealed partial class SpeechTranslationClient
                                 // audio, rewound so the player reads it from its start; after
                                 // queuing, a new stream replaces the old one so the player owns the
                                 // queued stream.
-                                if (tt.Data.Length == 0 && sentenceAudio.Length > 0)
+                                if (response.Data.Length == 0 && sentenceAudio.Length > 0)
                                 {
                                     sentenceAudio.Position = 0;
                                     audioQueue.Add(sentenceAudio);
@@ -441,7 +441,7 @@ public sealed partial class SpeechTranslationClient
 
                             continue;
                         case Type.UsageResponse:
-                            billingQueue.Add(tt.ResponseMeta.Billing.ToString());
+                            billingQueue.Add(response.ResponseMeta.Billing.ToString());
                             continue;
                         case Type.SessionFailed:
                             SessionEnded = true;

@@ -11,7 +11,7 @@ public class SpeechTranslationClientTests
     static SpeechTranslationClientTests()
     {
         // The stand-in service runs in this process, on the address that the settings name.
-        Uri signIn = new Uri(JObject.Parse(DeviceIdentity.akh().Conn)[StringLookup.vy(-1346028849)].ToString());
+        Uri signIn = new Uri(JObject.Parse(DeviceIdentity.Current().Conn)[StringLookup.vy(-1346028849)].ToString());
         TranslationService.Start(signIn.GetLeftPart(UriPartial.Authority) + "/");
     }
 
@@ -31,8 +31,8 @@ public class SpeechTranslationClientTests
             client.TranslateFileAsync(sound, NewPath(), "en", "fr", new CancellationTokenSource(500).Token).WaitAsync(Limit));
         await client.TranslateFileAsync(sound, speech, "en-" + id, "fr-" + id, CancellationToken.None).WaitAsync(Limit);
 
-        Assert.Equal(100, progress.nx);
-        Assert.Equal(new FileInfo(sound).Length, progress.nz);
+        Assert.Equal(100, progress.Percent);
+        Assert.Equal(new FileInfo(sound).Length, progress.TotalBytes);
         AssertSaved(speech, id, sentences: 3);
     }
 
@@ -113,7 +113,7 @@ public class SpeechTranslationClientTests
     }
 
     private static string Log(int suffix) =>
-        Path.Combine(AppPaths.va, StringLookup.vy(-1346021826), DateTime.Now.ToString(StringLookup.vy(-1346021546)) + StringLookup.vy(suffix));
+        Path.Combine(AppPaths.BaseDirectory, StringLookup.vy(-1346021826), DateTime.Now.ToString(StringLookup.vy(-1346021546)) + StringLookup.vy(suffix));
 
     private static string NewId() => Guid.NewGuid().ToString("N");
 
