@@ -220,7 +220,6 @@ public sealed partial class SpeechTranslationClient
                         playbackBuffer.AddSamples(pcm, 0, pcm.Length);
                         totalBytes += pcm.Length;
                     }
-                    oggStream = null;
                 }
             }
             catch (Exception)
@@ -456,8 +455,7 @@ public sealed partial class SpeechTranslationClient
                             // errors reach the caller.
                             if (ttsAudio.Length > 0)
                             {
-                                string outputPath = logFileName;
-                                await SaveLogs(outputPath);
+                                await SaveLogs(logFileName);
                             }
 
                             SessionEnded = true;
